@@ -12,14 +12,19 @@ namespace WSRanTrap.Tests
     {
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "wsrantrap-" + Guid.NewGuid());
+        public string Canary => Path.Combine(Dir, "canary.txt");
+        public string Missing => Path.Combine(Dir, "missing.txt");
         private readonly string pid;
 
-        public Run()
+        public Run(bool withFilesTxt)
         {
             Directory.CreateDirectory(Dir + "/log");
             File.Copy(Path.Combine(Bin, "WSRanTrap.exe"), Path.Combine(Dir, "WSRanTrap.exe"));
+            File.WriteAllText(Canary, "canary text, not to be changed");
+            if (withFilesTxt) File.WriteAllLines(Path.Combine(Dir, "files.txt"), new[] { Canary, Missing });
             var start = new ProcessStartInfo("mono-service", $"-l:{Dir}/lock -d:{Dir} WSRanTrap.exe") { UseShellExecute = false };
             start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Dir + "/log";
+            start.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(Bin, "../../../../../stubs")) + ":" + start.EnvironmentVariables["PATH"];
             Process.Start(start).WaitForExit();
             Until(() => File.Exists(Dir + "/lock"));
             pid = File.ReadAllText(Dir + "/lock").Trim();
@@ -32,6 +37,12 @@ namespace WSRanTrap.Tests
         {
             Until(() => Entries().Any(e => e.Contains(text)));
             return Entries().First(e => e.Contains(text));
+        }
+
+        public string ShutDownRecord()
+        {
+            Until(() => File.Exists(Dir + "/ShutDown.log"));
+            return File.ReadAllText(Dir + "/ShutDown.log");
         }
 
         public void Stop(string signal) => Process.Start("kill", signal + " " + pid).WaitForExit();
@@ -56,13 +67,44 @@ namespace WSRanTrap.Tests
         [Fact]
         public void StartsWithoutFilesTxtThenStopsOnSigterm()
         {
-            using (var run = new Run())
+            using (var run = new Run(false))
             {
                 Assert.Contains("EntryType: 4", run.Entry("WSRanTrap Starting ..."));
                 Assert.Contains("EntryType: 2", run.Entry("files.txt not found"));
                 run.Stop("-TERM");
                 run.Entry("WSRanTrap Stoped");
                 Run.Until(() => !run.Running);
+            }
+        }
+    }
+
+    public class Watch
+    {
+        [Fact]
+        public void FirstCheckWarnsOfAMissingFileAndTakesTheOthers()
+        {
+            using (var run = new Run(true))
+            {
+                Assert.Contains("EntryType: 2", run.Entry("ERROR : file " + run.Missing + " not found"));
+                Assert.DoesNotContain(run.Entries(), e => e.Contains(run.Canary));
+            }
+        }
+    }
+
+    public class Canary
+    {
+        [Theory]
+        [InlineData(false, "Detected: {0} file changed - CHECK YOUSELF !!! ")]
+        [InlineData(true, "Detekted: {0} missing")]
+        public void ChangedOrDeletedCanaryIsLoggedAndShutsDown(bool delete, string error)
+        {
+            using (var run = new Run(true))
+            {
+                run.Entry(run.Missing + " not found");
+                if (delete) File.Delete(run.Canary); else File.WriteAllText(run.Canary, "encrypted by ransomware");
+                Assert.Contains("EntryType: 1", run.Entry(string.Format(error, run.Canary)));
+                Assert.Contains("EntryType: 1", run.Entry("Posible ransomware attack shuting down os"));
+                Assert.Contains("ShutDown /s /f /t 0", run.ShutDownRecord());
             }
         }
     }

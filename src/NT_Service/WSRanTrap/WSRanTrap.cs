@@ -47,11 +47,11 @@ namespace WSRanTrap
             strExeFilePath = Assembly.GetExecutingAssembly().Location;
             strWorkPath = Path.GetDirectoryName(strExeFilePath);
 
-            if (File.Exists(strWorkPath + @"\files.txt"))
+            if (File.Exists(Path.Combine(strWorkPath, "files.txt")))
             {
                 try
                 {
-                    lines = File.ReadAllLines(strWorkPath + @"\files.txt");
+                    lines = File.ReadAllLines(Path.Combine(strWorkPath, "files.txt"));
 
                     timer.Interval = 10000; // 10 seconds
                     timer.Elapsed += new ElapsedEventHandler(this.OnTimer);
@@ -59,12 +59,12 @@ namespace WSRanTrap
                 }
                 catch
                 {
-                    eventLog1.WriteEntry("ERROR : reading " + strWorkPath + @"\files.txt ", EventLogEntryType.Warning);
+                    eventLog1.WriteEntry("ERROR : reading " + Path.Combine(strWorkPath, "files.txt") + " ", EventLogEntryType.Warning);
                 }
             }
             else
             {
-                eventLog1.WriteEntry("ERROR : " + strWorkPath + @"\files.txt not found", EventLogEntryType.Warning);
+                eventLog1.WriteEntry("ERROR : " + Path.Combine(strWorkPath, "files.txt") + " not found", EventLogEntryType.Warning);
             }
         }
 
