@@ -1,7 +1,12 @@
 using System;
+using System.Collections;
+using System.ComponentModel;
+using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.ServiceProcess;
 using System.Threading;
 using Xunit;
 
@@ -106,6 +111,22 @@ namespace WSRanTrap.Tests
                 Assert.Contains("EntryType: 1", run.Entry("Posible ransomware attack shuting down os"));
                 Assert.Contains("ShutDown /s /f /t 0", run.ShutDownRecord());
             }
+        }
+    }
+
+    public class Install
+    {
+        // Mono's AssemblyInstaller holds no logic, so this runs the exe's installers as Mono's installutil does.
+        [Fact]
+        public void InstallutilFindsTheInstallerForTheService()
+        {
+            var installers = Assembly.LoadFrom(Path.Combine(Run.Bin, "WSRanTrap.exe")).GetTypes()
+                .Where(t => t.IsSubclassOf(typeof(Installer)) && t.GetCustomAttribute<RunInstallerAttribute>()?.RunInstaller == true)
+                .Select(t => (Installer)Activator.CreateInstance(t)).ToList();
+            var state = new Hashtable();
+            installers.ForEach(i => i.Install(state));
+            Assert.Equal("WSRanTrap", installers.SelectMany(i => i.Installers.OfType<ServiceInstaller>()).Single().ServiceName);
+            installers.ForEach(i => i.Uninstall(state));
         }
     }
 }
