@@ -40,8 +40,9 @@ namespace WSRanTrap.Tests
         // Waits for the event log entry that holds text, and returns it whole.
         public string Entry(string text)
         {
-            Until(() => Entries().Any(e => e.Contains(text)));
-            return Entries().First(e => e.Contains(text));
+            string entry = null;
+            Until(() => (entry = Entries().FirstOrDefault(e => e.Contains(text))) != null);
+            return entry;
         }
 
         public string ShutDownRecord()
