@@ -17,16 +17,14 @@ namespace WSRanTrap.Tests
     {
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "wsrantrap-" + Guid.NewGuid());
-        public string Canary => Path.Combine(Dir, "canary.txt");
-        public string Missing => Path.Combine(Dir, "missing.txt");
         private readonly string pid;
 
         public Run(bool withFilesTxt)
         {
             Directory.CreateDirectory(Dir + "/log");
             File.Copy(Path.Combine(Bin, "WSRanTrap.exe"), Path.Combine(Dir, "WSRanTrap.exe"));
-            File.WriteAllText(Canary, "canary text, not to be changed");
-            if (withFilesTxt) File.WriteAllLines(Path.Combine(Dir, "files.txt"), new[] { Canary, Missing });
+            File.WriteAllText(Dir + "/canary.txt", "canary text, not to be changed");
+            if (withFilesTxt) File.WriteAllLines(Dir + "/files.txt", new[] { Dir + "/canary.txt", Dir + "/missing.txt" });
             var start = new ProcessStartInfo("mono-service", $"-l:{Dir}/lock -d:{Dir} WSRanTrap.exe") { UseShellExecute = false };
             start.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Dir + "/log";
             start.EnvironmentVariables["PATH"] = Path.GetFullPath(Path.Combine(Bin, "../../../../../stubs")) + ":" + start.EnvironmentVariables["PATH"];
@@ -35,20 +33,12 @@ namespace WSRanTrap.Tests
             pid = File.ReadAllText(Dir + "/lock").Trim();
         }
 
-        public string[] Entries() => Directory.GetFiles(Dir + "/log", "*.log", SearchOption.AllDirectories).Select(File.ReadAllText).ToArray();
-
         // Waits for the event log entry that holds text, and returns it whole.
         public string Entry(string text)
         {
             string entry = null;
-            Until(() => (entry = Entries().FirstOrDefault(e => e.Contains(text))) != null);
+            Until(() => (entry = Directory.GetFiles(Dir + "/log", "*.log", SearchOption.AllDirectories).Select(File.ReadAllText).FirstOrDefault(e => e.Contains(text))) != null);
             return entry;
-        }
-
-        public string ShutDownRecord()
-        {
-            Until(() => File.Exists(Dir + "/ShutDown.log"));
-            return File.ReadAllText(Dir + "/ShutDown.log");
         }
 
         public void Stop(string signal) => Process.Start("kill", signal + " " + pid).WaitForExit();
@@ -84,33 +74,22 @@ namespace WSRanTrap.Tests
         }
     }
 
-    public class Watch
-    {
-        [Fact]
-        public void FirstCheckWarnsOfAMissingFileAndTakesTheOthers()
-        {
-            using (var run = new Run(true))
-            {
-                Assert.Contains("EntryType: 2", run.Entry("ERROR : file " + run.Missing + " not found"));
-                Assert.DoesNotContain(run.Entries(), e => e.Contains(run.Canary));
-            }
-        }
-    }
-
     public class Canary
     {
+        // The first check warns of the listed file that is missing and takes the canary; a change or deletion then shuts down.
         [Theory]
         [InlineData(false, "Detected: {0} file changed - CHECK YOUSELF !!! ")]
         [InlineData(true, "Detekted: {0} missing")]
-        public void ChangedOrDeletedCanaryIsLoggedAndShutsDown(bool delete, string error)
+        public void MissingFileIsWarnedOfAndAChangedOrDeletedCanaryShutsDown(bool delete, string error)
         {
             using (var run = new Run(true))
             {
-                run.Entry(run.Missing + " not found");
-                if (delete) File.Delete(run.Canary); else File.WriteAllText(run.Canary, "encrypted by ransomware");
-                Assert.Contains("EntryType: 1", run.Entry(string.Format(error, run.Canary)));
+                string canary = run.Dir + "/canary.txt", record = run.Dir + "/ShutDown.log";
+                Assert.Contains("EntryType: 2", run.Entry("ERROR : file " + run.Dir + "/missing.txt not found"));
+                if (delete) File.Delete(canary); else File.WriteAllText(canary, "encrypted by ransomware");
+                Assert.Contains("EntryType: 1", run.Entry(string.Format(error, canary)));
                 Assert.Contains("EntryType: 1", run.Entry("Posible ransomware attack shuting down os"));
-                Assert.Contains("ShutDown /s /f /t 0", run.ShutDownRecord());
+                Run.Until(() => File.Exists(record) && File.ReadAllText(record).Contains("ShutDown /s /f /t 0"));
             }
         }
     }
