@@ -109,10 +109,10 @@ namespace WSRanTrap
         {
             try
             {
-                string text = System.IO.File.ReadAllText(filename);
+                string text = File.ReadAllText(filename);
                 return text.Substring(0, Math.Min(20, text.Length));
             }
-            catch when (!System.IO.File.Exists(filename)) //File doesnt exist
+            catch when (!File.Exists(filename)) //File doesnt exist
             {
                 Console.WriteLine("ReadText " + filename);
 
